@@ -816,8 +816,8 @@ namespace easyDiskImage
                     bytesPerSector = BitConverter.ToUInt32(geometryBuffer, 20);
 
                     long Cylinders = BitConverter.ToInt64(geometryBuffer, 0);
-                    uint TracksPerCylinder = BitConverter.ToUInt32(geometryBuffer, 8);
-                    uint SectorsPerTrack = BitConverter.ToUInt32(geometryBuffer, 12);
+                    uint TracksPerCylinder = BitConverter.ToUInt32(geometryBuffer, 12);
+                    uint SectorsPerTrack = BitConverter.ToUInt32(geometryBuffer, 16);
 
                     // Получаем приблизительный геометрический размер:
                     diskSize = (ulong)(Cylinders * TracksPerCylinder * SectorsPerTrack * bytesPerSector);
