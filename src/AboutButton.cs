@@ -87,25 +87,7 @@ namespace easyDiskImage
             });
 
             // Ссылка
-            var hyperlink = new Hyperlink
-            {
-                NavigateUri = new Uri("https://www.disk-lab.example/articles/10-02-2025.html?utm_source=soft&utm_medium=special&utm_campaign=software")
-            };
-            hyperlink.Inlines.Add("на странице поддержки программы");
-            // A Hyperlink in a plain Window does not navigate on its own, so this handler opens
-            // the address. UseShellExecute must be true because it defaults to false on .NET, and
-            // Process.Start would then try to run the URL as an executable and fail.
-            hyperlink.RequestNavigate += (s, args) =>
-            {
-                // Открываем ссылку в браузере
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(args.Uri.ToString())
-                {
-                    UseShellExecute = true
-                });
-            };
-            // A Hyperlink is an inline element, so it must sit inside a TextBlock before it can go
-            // into the panel.
-            panel.Children.Add(new TextBlock { Inlines = { hyperlink }, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 10) });
+            panel.Children.Add(CreateSupportLink("на странице поддержки программы"));
 
             // Кнопка "Закрыть"
             var closeButton = new Button
@@ -121,6 +103,33 @@ namespace easyDiskImage
             // Устанавливаем содержимое окна и отображаем его
             aboutWindow.Content = panel;
             aboutWindow.ShowDialog(); // Показать как модальное окно
+        }
+
+        /// <summary>
+        /// The support-page link that the About window and UpdateWindow show, already wrapped in
+        /// its TextBlock.
+        /// </summary>
+        internal static TextBlock CreateSupportLink(string text)
+        {
+            var hyperlink = new Hyperlink
+            {
+                NavigateUri = new Uri("https://www.disk-lab.example/articles/10-02-2025.html?utm_source=soft&utm_medium=special&utm_campaign=software")
+            };
+            hyperlink.Inlines.Add(text);
+            // A Hyperlink in a plain Window does not navigate on its own, so this handler opens
+            // the address. UseShellExecute must be true because it defaults to false on .NET, and
+            // Process.Start would then try to run the URL as an executable and fail.
+            hyperlink.RequestNavigate += (s, args) =>
+            {
+                // Открываем ссылку в браузере
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(args.Uri.ToString())
+                {
+                    UseShellExecute = true
+                });
+            };
+            // A Hyperlink is an inline element, so it must sit inside a TextBlock before it can go
+            // into the panel.
+            return new TextBlock { Inlines = { hyperlink }, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 10) };
         }
     }
 }

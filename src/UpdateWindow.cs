@@ -4,10 +4,8 @@
  * from AboutButton.CurrentVersion. The window is owned by the application's main window and blocks
  * until the user closes it.
  */
-using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Documents;
 
 namespace easyDiskImage
 {
@@ -45,18 +43,7 @@ namespace easyDiskImage
             });
 
             // Ссылка на ту же страницу поддержки, что и в окне "О программе"
-            var hyperlink = new Hyperlink
-            {
-                NavigateUri = new Uri("https://www.disk-lab.example/articles/10-02-2025.html?utm_source=soft&utm_medium=special&utm_campaign=software")
-            };
-            hyperlink.Inlines.Add("Скачать на странице поддержки");
-            // Открываем ссылку в браузере через оболочку, как в окне "О программе"
-            hyperlink.RequestNavigate += (s, args) =>
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(args.Uri.ToString())
-                {
-                    UseShellExecute = true
-                });
-            panel.Children.Add(new TextBlock { Inlines = { hyperlink }, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 10) });
+            panel.Children.Add(AboutButton.CreateSupportLink("Скачать на странице поддержки"));
 
             // Кнопка "Закрыть"
             var closeButton = new Button
