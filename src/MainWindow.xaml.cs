@@ -363,6 +363,17 @@ namespace easyDiskImage
             IntPtr lpOverlapped);
 
         /// <summary>
+        /// Unlike DriveInfo, takes a network share root as well as a drive root; a share root must
+        /// end with a backslash.
+        /// </summary>
+        [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+        private static extern bool GetDiskFreeSpaceEx(
+            string lpDirectoryName,
+            out ulong lpFreeBytesAvailable,
+            out ulong lpTotalNumberOfBytes,
+            out ulong lpTotalNumberOfFreeBytes);
+
+        /// <summary>
         /// lpOverlapped is zero, so each call is synchronous and returns only after the bytes are
         /// written or the write fails.
         /// </summary>
@@ -411,16 +422,17 @@ namespace easyDiskImage
                 string sourceDrive = $"\\\\.\\PhysicalDrive{selectedDrive.Device.Replace("Drive ", "")}";
 
                 // Free space is read for the volume at the root of the chosen file path, for
-                // example "D:\" for D:\images\disk.bin.
-                var driveInfoDest = new DriveInfo(Path.GetPathRoot(destinationFile));
+                // example "D:\" for D:\images\disk.bin or "\\server\share\" for a network share.
+                string freeSpaceRoot = Path.GetPathRoot(destinationFile).TrimEnd('\\') + "\\";
                 string destinationRoot = Path.GetPathRoot(destinationFile).TrimEnd('\\').ToUpper();
                 ulong diskSize;
                 uint bytesPerSector;
                 // Needed space is sectors × bytes per sector, for example 976,773,168 × 512 =
-                // 500,107,862,016 bytes. When geometry cannot be read, the same "not enough space"
-                // message is shown.
+                // 500,107,862,016 bytes. When geometry or free space cannot be read, the same "not
+                // enough space" message is shown.
                 if (!GetDriveGeometry(sourceDrive, out diskSize, out bytesPerSector)
-                    || driveInfoDest.AvailableFreeSpace < (long)(selectedDrive.LBASectorsRaw * bytesPerSector))
+                    || !GetDiskFreeSpaceEx(freeSpaceRoot, out ulong freeBytesDest, out _, out _)
+                    || freeBytesDest < selectedDrive.LBASectorsRaw * bytesPerSector)
                 {
                     MessageBox.Show("Недостаточно свободного места на целевом диске.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
