@@ -559,9 +559,27 @@ namespace easyDiskImage
                 _cts = new CancellationTokenSource();
                 CancelButton.IsEnabled = true;
                 ToggleButtons(false);
+                var volumeHandles = new List<SafeFileHandle>();
 
                 try
                 {
+                    // Windows refuses writes into the sectors of a mounted volume, so each lettered
+                    // volume of the disk ("D: (Label), E:") is locked (FSCTL_LOCK_VOLUME) and
+                    // dismounted (FSCTL_DISMOUNT_VOLUME) first and stays so until finally. A
+                    // volume in use stops the write before anything is written.
+                    foreach (var volume in selectedDrive.VolumeLabel.Split(", ").Where(p => p.Length > 1 && p[1] == ':'))
+                    {
+                        var volumeHandle = CreateFile($"\\\\.\\{volume.Substring(0, 2)}",
+                            (uint)(FileAccessFlags.GenericRead | FileAccessFlags.GenericWrite),
+                            (uint)(FileAccessFlags.FileShareRead | FileAccessFlags.FileShareWrite),
+                            IntPtr.Zero, (uint)FileAccessFlags.OpenExisting, 0, IntPtr.Zero);
+                        volumeHandles.Add(volumeHandle);
+                        if (volumeHandle.IsInvalid
+                            || !DeviceIoControl(volumeHandle, 0x90018, IntPtr.Zero, 0, null, 0, out _, IntPtr.Zero)
+                            || !DeviceIoControl(volumeHandle, 0x90020, IntPtr.Zero, 0, null, 0, out _, IntPtr.Zero))
+                            throw new IOException($"Unable to lock volume {volume.Substring(0, 2)}.");
+                    }
+
                     // Uses the skipping loop, so an unreadable part of the image file is written
                     // to the disk as zeros and listed in the warning.
                     await CopyDataAsync(sourceImage, destinationDrive, totalSectors, _cts.Token, true);
@@ -576,6 +594,8 @@ namespace easyDiskImage
                 }
                 finally
                 {
+                    // Closing the handles releases the locks, so Windows mounts the volumes again.
+                    volumeHandles.ForEach(h => h.Dispose());
                     ToggleButtons(true);
                     CancelButton.IsEnabled = false;
                     CopyProgressBar.Value = 0;
