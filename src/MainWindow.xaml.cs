@@ -668,7 +668,7 @@ namespace easyDiskImage
         private List<DriveViewModel> LoadDrivesInternal()
         {
             var drives = new List<DriveViewModel>();
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+            using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
             foreach (ManagementObject drive in searcher.Get())
             {
                 string deviceId = drive["DeviceID"]?.ToString();
@@ -731,13 +731,13 @@ namespace easyDiskImage
 
             var diskPartitionQuery =
                 $"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{deviceId}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition";
-            var diskPartitionSearcher = new ManagementObjectSearcher(diskPartitionQuery);
+            using var diskPartitionSearcher = new ManagementObjectSearcher(diskPartitionQuery);
 
             foreach (ManagementObject diskPartition in diskPartitionSearcher.Get())
             {
                 var logicalDiskQuery =
                     $"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{diskPartition["DeviceID"]}'}} WHERE AssocClass = Win32_LogicalDiskToPartition";
-                var logicalDiskSearcher = new ManagementObjectSearcher(logicalDiskQuery);
+                using var logicalDiskSearcher = new ManagementObjectSearcher(logicalDiskQuery);
 
                 foreach (ManagementObject logicalDisk in logicalDiskSearcher.Get())
                 {
@@ -762,13 +762,13 @@ namespace easyDiskImage
         private string GetFileSystem(string deviceId)
         {
             var diskPartitionQuery = $"ASSOCIATORS OF {{Win32_DiskDrive.DeviceID='{deviceId}'}} WHERE AssocClass = Win32_DiskDriveToDiskPartition";
-            var diskPartitionSearcher = new ManagementObjectSearcher(diskPartitionQuery);
+            using var diskPartitionSearcher = new ManagementObjectSearcher(diskPartitionQuery);
 
             foreach (ManagementObject diskPartition in diskPartitionSearcher.Get())
             {
                 var logicalDiskQuery =
                     $"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{diskPartition["DeviceID"]}'}} WHERE AssocClass = Win32_LogicalDiskToPartition";
-                var logicalDiskSearcher = new ManagementObjectSearcher(logicalDiskQuery);
+                using var logicalDiskSearcher = new ManagementObjectSearcher(logicalDiskQuery);
 
                 foreach (ManagementObject logicalDisk in logicalDiskSearcher.Get())
                 {
