@@ -138,7 +138,7 @@ namespace easyDiskImage
                         return;
                     }
 
-                    var sectorView1 = CreateSectorView(sectorNumber);
+                    var sectorBlock = CreateSectorView(sectorNumber);
                     var buffer = new byte[SectorSize];
                     // The byte position is sector × 512, so sector 3 seeks to 1536. A short read
                     // shows only the bytes returned, and a read of zero bytes leaves a table with
@@ -147,12 +147,12 @@ namespace easyDiskImage
                     int bytesRead = stream.Read(buffer, 0, SectorSize);
                     if (bytesRead > 0)
                     {
-                        UpdateSectorView(sectorView1, sectorNumber, buffer, bytesRead);
+                        UpdateSectorView(sectorBlock, sectorNumber, buffer, bytesRead);
                     } else
                     {
-                        UpdateSectorView(sectorView1, sectorNumber, Array.Empty<byte>(), 0);
+                        UpdateSectorView(sectorBlock, sectorNumber, Array.Empty<byte>(), 0);
                     }
-                    sectorView.Children.Add(sectorView1);
+                    sectorView.Children.Add(sectorBlock);
 
                     //Обновляем доступваемость кнопок
                     UpdateNavigationButtons(sectorNumber);

@@ -444,7 +444,7 @@ namespace easyDiskImage
                 }
 
                 // Используем кастомное окно для запроса
-                var customBoxA = new CustomMessageBox(
+                var abortQuestionBox = new CustomMessageBox(
                     "Запрос",
                     "Создание образа",
                     "Прерывать создание образа при нечитаемых секторах?\nВыбор кнопки «Нет» приведёт к попыткам читать диск пропуская бэд-блоки с риском полной и безвозвратной потери данных!",
@@ -455,7 +455,7 @@ namespace easyDiskImage
 
                 // Only an explicit "yes" (true) picks the aborting loop. "No" or closing the box
                 // picks the skipping loop.
-                bool plsAbort = customBoxA.ShowDialog() == true;
+                bool abortOnUnreadable = abortQuestionBox.ShowDialog() == true;
 
                 // _cts must be set before Cancel is enabled, since CancelButton_Click reads it.
                 // ToggleButtons(false) keeps a second operation from starting while this one runs.
@@ -465,7 +465,7 @@ namespace easyDiskImage
 
                 try
                 {
-                    if (plsAbort)
+                    if (abortOnUnreadable)
                         await CopyDataWithAbortAsync(sourceDrive, destinationFile, selectedDrive.LBASectorsRaw, _cts.Token, false);
                     else
                         await CopyDataAsync(sourceDrive, destinationFile, selectedDrive.LBASectorsRaw, _cts.Token, false);
