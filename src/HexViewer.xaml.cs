@@ -373,7 +373,7 @@ namespace easyDiskImage
                 int lineLength = Math.Min(BytesPerLine, bytesRead - i);
                 // The offset is absolute on the disk, in at least eight hex digits: sector 3 with
                 // i = 16 gives 1536 + 16 = 1552, shown as 00000610.
-                string offset = $"{(sectorNumber * 512) + (ulong)i:X8}";
+                string offset = $"{(sectorNumber * SectorSize) + (ulong)i:X8}";
                 string hex = "";
                 string ascii = "";
 
@@ -390,7 +390,7 @@ namespace easyDiskImage
                 // Padding keeps short rows as wide as full ones: 16 bytes × 3 characters gives 48
                 // hex characters, and the ASCII column gets 16.
                 hex = hex.PadRight(48, ' ');
-                ascii = ascii.PadRight(16, ' ');
+                ascii = ascii.PadRight(BytesPerLine, ' ');
 
                 var offsetTextBox = new TextBox
                 {
