@@ -58,7 +58,7 @@ namespace easyDiskImage
             var buttonPanel = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 5, 0, 5)
             };
 
@@ -128,7 +128,7 @@ namespace easyDiskImage
             {
                 // FileShare.ReadWrite lets the open succeed while other handles hold the same
                 // device or file open for writing.
-                using (var stream = new FileStream(_drivePath, FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                using (var stream = new FileStream(_drivePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     // An out-of-range sector shows a message and returns early, so the navigation
                     // buttons and the sector box keep their earlier state.

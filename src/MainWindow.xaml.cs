@@ -10,7 +10,6 @@
  * a copy runs.
  */
 using System;
-using System.Buffers;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -170,7 +169,7 @@ namespace easyDiskImage
 
                     // сколько байт читать
                     int bytesToRead = (int)Math.Min(
-                        (long)buffer.Length,
+                        buffer.Length,
                         (long)((totalSectors - sectorsProcessed) * bytesPerSector)
                     );
 
@@ -208,7 +207,7 @@ namespace easyDiskImage
 
                     // Запись (даже при пропуске)
                     if (!WriteFile(destinationHandle, buffer, (uint)nRead, out uint written, IntPtr.Zero)
-                        || (ulong)nRead != written)
+                        || nRead != written)
                     {
                         // A failed write or a short write ends the whole copy. The caller catches
                         // this IOException and shows its message, while the handle and stream are
@@ -326,7 +325,7 @@ namespace easyDiskImage
                     await Dispatcher.InvokeAsync(() =>
                     {
                         CopyProgressBar.Value = progressPercentage;
-                        CurrentLBATextBlock.Text = "LBA: " + sectorsProcessed.ToString("#,##0", System.Globalization.CultureInfo.InvariantCulture).Replace(",", ".");
+                        CurrentLBATextBlock.Text = "LBA: " + sectorsProcessed.ToString("#,##0", CultureInfo.InvariantCulture).Replace(",", ".");
                     });
                 }
 
@@ -519,7 +518,7 @@ namespace easyDiskImage
                 }
 
                 // Диалог выбора файла
-                var inputFileDialog = new Microsoft.Win32.OpenFileDialog
+                var inputFileDialog = new OpenFileDialog
                 {
                     Filter = "Binary Image Files (*.bin)|*.bin|All Files (*.*)|*.*",
                     Title = "Выберите файл образа"
