@@ -35,14 +35,14 @@ namespace easyDiskImage
         private static readonly Mutex AppMutex;
 
         // Флаги для CreateFile
+        /// <summary>
+        /// Access, share, creation-disposition and flag values are kept in one enum only for
+        /// casting; they are the standard Win32 constants and go into different CreateFile
+        /// parameters, so members are combined only within the same parameter (the two share
+        /// flags).
+        /// </summary>
         private enum FileAccessFlags : uint
         {
-            /// <summary>
-            /// Access, share, creation-disposition and flag values are kept in one enum only for
-            /// casting; they are the standard Win32 constants and go into different CreateFile
-            /// parameters, so members are combined only within the same parameter (the two share
-            /// flags).
-            /// </summary>
             GenericRead = 0x80000000,
             GenericWrite = 0x40000000,
             FileShareRead = 0x00000001,
