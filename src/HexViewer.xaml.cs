@@ -298,14 +298,12 @@ namespace easyDiskImage
             sectorContainer.Children.Add(dataTable);
 
             // Обернуть Sector Header и Table Header/Rows в общую рамку
-            var sectorView = new Border
+            return new Border
             {
                 BorderBrush = Brushes.Gray,
                 BorderThickness = new Thickness(0, 0, 0, 1), // Линия снизу
                 Child = sectorContainer
             };
-
-            return sectorView;
         }
 
         private void UpdateSectorView(Border sectorView, ulong sectorNumber, byte[] buffer, int bytesRead)
